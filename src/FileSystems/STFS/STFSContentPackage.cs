@@ -644,6 +644,7 @@ namespace X360Lib.FileSystems.STFS
                     if (entry.HashFlags == HashFlags.AllocatedFree || (byte)entry.HashFlags == 0)
                     {
                         MetaData.VolumeDescriptor.TotalUnusedBlocks -= 1;
+                        MetaData.VolumeDescriptor.TotalBlockAllocated += 1;
 
                         entry.Flags = new byte[] { 0x80, 0xFF, 0xFF, 0xFF };
                         entry.HashFlags = HashFlags.AllocatedInUseCurrent;
