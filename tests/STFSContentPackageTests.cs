@@ -242,6 +242,19 @@ namespace X360Lib.Tests
             Assert.Equal(data, ReadFile(package, "f.bin"));
         }
 
+        [Fact]
+        public void MoreThan64EntriesReopen()
+        {
+            string path = NewPath();
+            STFSContentPackage package = STFSContentPackage.Create(path);
+            for (int i = 0; i < 70; i++)
+                package.CreateFile("file" + i);
+            package.Save();
+
+            package = new STFSContentPackage(path);
+            Assert.Equal(70, package.GetDirentFiles("").Count);
+        }
+
         #endregion
     }
 }

@@ -866,9 +866,9 @@ namespace X360Lib.FileSystems.STFS
 
                 if (i < MetaData.VolumeDescriptor.DirectoryBlockCount - 1)
                 {
+                    if (GetNextBlock(CurrentBlock) == 0xFFFFFF)
+                        SetNextBlock(CurrentBlock, AllocateBlock());
                     CurrentBlock = GetNextBlock(CurrentBlock);
-                    if (CurrentBlock == 0xFFFFFF)
-                        CurrentBlock = AllocateBlock();
                 }
             }
         }
