@@ -89,6 +89,13 @@ namespace X360Lib.Tests
             Assert.False(package.FileExists(@"saves\slot1\other.bin"));
             Assert.True(package.DirectoryExists(@"saves\slot1\"));
             Assert.False(package.DirectoryExists(@"games\slot1\"));
+            Assert.True(package.DirectoryExists("saves"));
+            Assert.False(package.DirectoryExists(@"saves\slot3"));
+            Assert.False(package.FileExists(@"games\root.txt"));
+            STFSDirectoryEntry data = package.GetDirent(@"saves\slot1\data.bin");
+            data.UnknownAttribute = true;
+            Assert.Equal("data.bin", data.FileName);
+            Assert.True(data.UnknownAttribute);
             Assert.Null(package.GetDirent(@"saves\slot3"));
         }
 

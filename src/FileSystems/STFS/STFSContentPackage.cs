@@ -175,7 +175,7 @@ namespace X360Lib.FileSystems.STFS
             if (x < blocksPerLevel[1])
                 return SpaceLevel1;
 
-            int BlocksLevel3 = ((x + blocksPerLevel[2]) / blocksPerLevel[2]) << 1;
+            int BlocksLevel3 = ((x + blocksPerLevel[2]) / blocksPerLevel[2]) << blockShift;
             SpaceLevel1 += BlocksLevel3;
 
             return SpaceLevel1;
@@ -419,7 +419,8 @@ namespace X360Lib.FileSystems.STFS
 
         public bool DirectoryExists(string filePath)
         {
-            return GetParentDirectoryIndex(filePath) != -1;
+            STFSDirectoryEntry Dirent = GetDirent(filePath.TrimEnd('\\'));
+            return Dirent != null && Dirent.IsDirectory;
         }
 
         public void RenameDirent(STFSDirectoryEntry Dirent, string FileName)
@@ -587,7 +588,11 @@ namespace X360Lib.FileSystems.STFS
             short DirectoryIndex = -1;
             for (int i = 0; i < Path.Length; i++)
                 if (Path.Length - 1 != i)
+                {
                     DirectoryIndex = FindEntry(Path[i], DirectoryIndex);
+                    if (DirectoryIndex == -1)
+                        return -2;
+                }
             return DirectoryIndex;
         }
 

@@ -74,18 +74,18 @@ namespace X360Lib.FileSystems.STFS
             }
             set
             {
-                Flags |= (byte)((value & 0x02) << 6);
+                Flags = (byte)((Flags & 0x3F) | ((value & 0x03) << 6));
             }
         }
         public bool UnknownAttribute
         {
             get
             {
-                return (Flags & 0x01) == 0x01;
+                return (Flags & 0x40) == 0x40;
             }
             set
             {
-                Flags = (byte)(Flags | (value == true ? 0x01 : 0x00));
+                Flags = (byte)((Flags & 0xBF) | (value == true ? 0x40 : 0x00));
             }
         }
         public bool IsDirectory
@@ -96,7 +96,7 @@ namespace X360Lib.FileSystems.STFS
             }
             set
             {
-                Attributes = Attributes | (value == true ? 0x02 : 0x00);
+                Attributes = (Attributes & 0x01) | (value == true ? 0x02 : 0x00);
             }
         }
         public bool IsValidEntry
