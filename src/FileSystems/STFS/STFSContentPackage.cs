@@ -163,37 +163,37 @@ namespace X360Lib.FileSystems.STFS
                 LoadHashTable(GetHashTableBlock(0, i), i);
         }
     
-        private int GetDataBlock(int x)
+        private int GetDataBlock(int blockNum)
         {
-            int BlocksLevel1 = ((x + blocksPerLevel[0]) / blocksPerLevel[0]) << blockShift;
-            int SpaceLevel1 = BlocksLevel1 + x;
-            if (x < blocksPerLevel[0])
+            int BlocksLevel1 = ((blockNum + blocksPerLevel[0]) / blocksPerLevel[0]) << blockShift;
+            int SpaceLevel1 = BlocksLevel1 + blockNum;
+            if (blockNum < blocksPerLevel[0])
                 return SpaceLevel1;
 
-            int BlocksLevel2 = ((x + blocksPerLevel[1]) / blocksPerLevel[1]) << blockShift;
+            int BlocksLevel2 = ((blockNum + blocksPerLevel[1]) / blocksPerLevel[1]) << blockShift;
             SpaceLevel1 += BlocksLevel2;
-            if (x < blocksPerLevel[1])
+            if (blockNum < blocksPerLevel[1])
                 return SpaceLevel1;
 
-            int BlocksLevel3 = ((x + blocksPerLevel[2]) / blocksPerLevel[2]) << blockShift;
+            int BlocksLevel3 = ((blockNum + blocksPerLevel[2]) / blocksPerLevel[2]) << blockShift;
             SpaceLevel1 += BlocksLevel3;
 
             return SpaceLevel1;
         }
 
-        private int GetHashTableBlock(int x, int y)
+        private int GetHashTableBlock(int blockNum, int level)
         {
             int SpaceLevel1 = blockStep[1];
-            switch (y)
+            switch (level)
             {
                 case 0:
-                    int BlocksLevel1 = x / blocksPerLevel[0];
+                    int BlocksLevel1 = blockNum / blocksPerLevel[0];
                     int SpaceLevel2 = BlocksLevel1 * blockStep[0];
 
                     if (BlocksLevel1 == 0)
                         return SpaceLevel2;
                     
-                    int BlocksLevel2 = x / blocksPerLevel[1];
+                    int BlocksLevel2 = blockNum / blocksPerLevel[1];
                     int BlocksLevel3 = BlocksLevel2 + 1;
                     SpaceLevel2 += BlocksLevel3 << blockShift;
 
@@ -207,7 +207,7 @@ namespace X360Lib.FileSystems.STFS
                     return SpaceLevel2;
 
                 case 1:
-                    int BlocksLevel4 = x / blocksPerLevel[1];
+                    int BlocksLevel4 = blockNum / blocksPerLevel[1];
                     int SpaceLevel4 = BlocksLevel4 * SpaceLevel1;
 
                     if (BlocksLevel4 == 0)
@@ -230,22 +230,22 @@ namespace X360Lib.FileSystems.STFS
             }
         }
     
-        private int GetBlockOffset(int x)
+        private int GetBlockOffset(int block)
         {
-            if (x > 0xFFFFFF)
+            if (block > 0xFFFFFF)
                 return -1;
-            return baseAddress + (x << 0xC);
+            return baseAddress + (block << 0xC);
         }
 
-        private HashEntry GetHashEntry(int x)
+        private HashEntry GetHashEntry(int blockNum)
         {
-            return GetHashEntry(x, 0);
+            return GetHashEntry(blockNum, 0);
         }
 
-        private HashEntry GetHashEntry(int x, int y)
+        private HashEntry GetHashEntry(int blockNum, int level)
         {
-            EnsureHashTable(x, y);
-            return hashTables[y].HashEntries[x % 0xAA];
+            EnsureHashTable(blockNum, level);
+            return hashTables[level].HashEntries[blockNum % 0xAA];
         }
 
         #endregion
@@ -274,12 +274,12 @@ namespace X360Lib.FileSystems.STFS
 
         #region Data Functions
 
-        private byte[] ReadRawBlock(int x)
+        private byte[] ReadRawBlock(int block)
         {
             if (!IO.Opened)
                 IO.Open();
 
-            int Pos = GetBlockOffset(x);
+            int Pos = GetBlockOffset(block);
             if (Pos == -1)
                 return null;
 
@@ -304,17 +304,17 @@ namespace X360Lib.FileSystems.STFS
             WriteRawBlock(block, data);
         }
 
-        private void WriteRawBlock(int x, byte[] y)
+        private void WriteRawBlock(int block, byte[] data)
         {
             if (!IO.Opened)
                 IO.Open();
 
-            int Pos = GetBlockOffset(x);
+            int Pos = GetBlockOffset(block);
             if (Pos == -1)
-                throw new Exception(String.Format("Error getting block from {0}", x));
+                throw new Exception(String.Format("Error getting block from {0}", block));
 
             IO.Writer.BaseStream.Position = Pos;
-            IO.Writer.Write(y);
+            IO.Writer.Write(data);
         }
 
         #endregion
@@ -364,24 +364,24 @@ namespace X360Lib.FileSystems.STFS
             CreateDirent(filePath, false);
         }
 
-        private short CreateDirent(string x, bool y)
+        private short CreateDirent(string filePath, bool isDirectory)
         {
-            if (x[0] == '\\')
-                x = x.Substring(1, x.Length - 1);
-            short Short = GetDirentIndex(x);
-            if (Short != -1)
-                return Short;
-            string[] Path = x.Split('\\');
+            if (filePath[0] == '\\')
+                filePath = filePath.Substring(1, filePath.Length - 1);
+            short ExistingIndex = GetDirentIndex(filePath);
+            if (ExistingIndex != -1)
+                return ExistingIndex;
+            string[] Path = filePath.Split('\\');
             short DirectoryIndex = -1;
             for (int i = 0; i < Path.Length - 1; i++)
             {
                 short Index = FindEntry(Path[i], DirectoryIndex);
                 DirectoryIndex = Index == -1 ? CreateDirent(Path[i], true, DirectoryIndex) : Index;
             }
-            return CreateDirent(Path[Path.Length - 1], y, DirectoryIndex);
+            return CreateDirent(Path[Path.Length - 1], isDirectory, DirectoryIndex);
         }
 
-        private short CreateDirent(string x, bool y, short DirectoryIndex)
+        private short CreateDirent(string fileName, bool isDirectory, short DirectoryIndex)
         {
             int Index = 0;
             for (; Index < DirectoryEntries.Count; Index++)
@@ -393,7 +393,7 @@ namespace X360Lib.FileSystems.STFS
                 for (int i = 0; i < 64; i++)
                     DirectoryEntries.Add(new STFSDirectoryEntry());
             }
-            DirectoryEntries[Index].FileName = x;
+            DirectoryEntries[Index].FileName = fileName;
             DirectoryEntries[Index].CurrentBlocksAllocated = 0;
             DirectoryEntries[Index].TotalBlocksAllocated = 0;
             DirectoryEntries[Index].BlockNumber = -1;
@@ -401,7 +401,7 @@ namespace X360Lib.FileSystems.STFS
             DirectoryEntries[Index].FileSize = 0;
             DirectoryEntries[Index].CreateTime = DateTime.Now;
             DirectoryEntries[Index].ModTime = DateTime.Now;
-            DirectoryEntries[Index].IsDirectory = y;
+            DirectoryEntries[Index].IsDirectory = isDirectory;
             DirectoryEntries[Index].Index = Index;
             return (short)Index;
         }
@@ -560,31 +560,31 @@ namespace X360Lib.FileSystems.STFS
 
         #region Directory Functions
 
-        private short FindEntry(string x, int y)
+        private short FindEntry(string fileName, int directoryIndex)
         {
             for (short i = 0; i < DirectoryEntries.Count; i++)
-                if (DirectoryEntries[i].FileName == x && DirectoryEntries[i].DirectoryIndex == y)
+                if (DirectoryEntries[i].FileName == fileName && DirectoryEntries[i].DirectoryIndex == directoryIndex)
                     return i;
             return -1;
         }
 
-        private short GetDirentIndex(string x)
+        private short GetDirentIndex(string filePath)
         {
-            if (x[0] == '\\')
-                x = x.Substring(1, x.Length - 1);
-            int DirectoryIndex = GetParentDirectoryIndex(x);
-            string[] Path = x.Split('\\');
+            if (filePath[0] == '\\')
+                filePath = filePath.Substring(1, filePath.Length - 1);
+            int DirectoryIndex = GetParentDirectoryIndex(filePath);
+            string[] Path = filePath.Split('\\');
             for (short i = 0; i < DirectoryEntries.Count; i++)
                 if (DirectoryEntries[i].FileName == Path[Path.Length - 1] && DirectoryEntries[i].DirectoryIndex == DirectoryIndex)
                     return i;
             return -1;
         }
 
-        private short GetParentDirectoryIndex(string x)
+        private short GetParentDirectoryIndex(string filePath)
         {
-            if (x[0] == '\\')
-                x = x.Substring(1, x.Length - 1);
-            string[] Path = x.Split('\\');
+            if (filePath[0] == '\\')
+                filePath = filePath.Substring(1, filePath.Length - 1);
+            string[] Path = filePath.Split('\\');
             short DirectoryIndex = -1;
             for (int i = 0; i < Path.Length; i++)
                 if (Path.Length - 1 != i)
@@ -713,27 +713,27 @@ namespace X360Lib.FileSystems.STFS
             return First;
         }
 
-        private void SetHashEntry(int x, HashEntry y)
+        private void SetHashEntry(int blockNum, HashEntry entry)
         {
-            SetHashEntry(x, 0, y);
+            SetHashEntry(blockNum, 0, entry);
         }
 
-        private void SetHashEntry(int x, int Level, HashEntry UpdateValue)
+        private void SetHashEntry(int blockNum, int Level, HashEntry UpdateValue)
         {
             for (int CurrentLevel = Level; CurrentLevel <= topLevel; CurrentLevel++)
             {
                 if (CurrentLevel == Level)
                 {
-                    int targetBlock = x;
+                    int targetBlock = blockNum;
                     hashTables[CurrentLevel].HashEntries[targetBlock % blocksPerLevel[0]] = UpdateValue;
                 }
                 else
                 {
                     int nextLevel = Level;
-                    if (x >= blocksPerLevel[Level + 1])
+                    if (blockNum >= blocksPerLevel[Level + 1])
                         nextLevel = Level + 1;
 
-                    hashTables[CurrentLevel].HashEntries[x / blocksPerLevel[nextLevel]].Hash = tableHashes[CurrentLevel - 1];
+                    hashTables[CurrentLevel].HashEntries[blockNum / blocksPerLevel[nextLevel]].Hash = tableHashes[CurrentLevel - 1];
                 }
 
                 WriteHashTable(CurrentLevel);
@@ -765,12 +765,12 @@ namespace X360Lib.FileSystems.STFS
             return -1;
         }
 
-        private void LoadHashTable(int x, int y)
+        private void LoadHashTable(int block, int level)
         {
-            if (x == currentTableBlocks[y] & topLevel != y)
+            if (block == currentTableBlocks[level] & topLevel != level)
                 return;
 
-            byte[] data = ReadRawBlock(x);
+            byte[] data = ReadRawBlock(block);
 
             if (data == null)
                 data = new byte[0x1000];
@@ -778,46 +778,46 @@ namespace X360Lib.FileSystems.STFS
             if (data.Length == 0)
                 data = new byte[0x1000];
 
-            tableHashes[y] = Security.Security.SHA1(data);
-            currentTableBlocks[y] = x;
-            hashTables[y] = new HashTable(new EndianReader(new System.IO.MemoryStream(data), EndianStyle.BigEndian));
+            tableHashes[level] = Security.Security.SHA1(data);
+            currentTableBlocks[level] = block;
+            hashTables[level] = new HashTable(new EndianReader(new System.IO.MemoryStream(data), EndianStyle.BigEndian));
         }
 
-        private void EnsureHashTable(int x, int y)
+        private void EnsureHashTable(int blockNum, int level)
         {
-            if (y == topLevel)
+            if (level == topLevel)
                 return;
 
-            if (x == 0xFFFFFF)
+            if (blockNum == 0xFFFFFF)
                 return;
 
-            int Level0Block = GetHashTableBlock(x, y);
+            int Level0Block = GetHashTableBlock(blockNum, level);
 
-            int sourceLevelOffset = y;
-            if (x >= blocksPerLevel[y + 1])
-                sourceLevelOffset = y + 1;
+            int sourceLevelOffset = level;
+            if (blockNum >= blocksPerLevel[level + 1])
+                sourceLevelOffset = level + 1;
 
-            HashEntry entry = hashTables[y + 1].HashEntries[x / blocksPerLevel[sourceLevelOffset]];
+            HashEntry entry = hashTables[level + 1].HashEntries[blockNum / blocksPerLevel[sourceLevelOffset]];
             Level0Block += entry.Level0Index;
 
-            if (currentTableBlocks[y] == Level0Block)
+            if (currentTableBlocks[level] == Level0Block)
                 return;
 
-            LoadHashTable(Level0Block, y);
+            LoadHashTable(Level0Block, level);
         }
 
-        private void WriteHashTable(int x)
+        private void WriteHashTable(int level)
         {
-            byte[] data = hashTables[x].ToArray();
-            int level = currentTableBlocks[x];
+            byte[] data = hashTables[level].ToArray();
+            int block = currentTableBlocks[level];
 
             int MaxLevel = MetaData.VolumeDescriptor.TotalBlockAllocated <= blocksPerLevel[1] ? MetaData.VolumeDescriptor.TotalBlockAllocated <= blocksPerLevel[0] ? 0 : 1 : 2;
 
-            if (x == MaxLevel && level == GetHashTableBlock(0, x))
-                level += MetaData.VolumeDescriptor.ParentHashTable;
+            if (level == MaxLevel && block == GetHashTableBlock(0, level))
+                block += MetaData.VolumeDescriptor.ParentHashTable;
 
-            WriteRawBlock(level, data);
-            tableHashes[x] = Security.Security.SHA1(data);
+            WriteRawBlock(block, data);
+            tableHashes[level] = Security.Security.SHA1(data);
         }
 
         #endregion
