@@ -88,7 +88,7 @@ namespace X360Lib.FileSystems.STFS
             PackageHeader.Save(IO);
 
             IO.Writer.BaseStream.Position = 0xC000;
-            IO.Writer.Write((int)0x1000);
+            IO.Writer.Write(0x1000);
             IO.Close();
 
             return new STFSContentPackage(FileName);
@@ -245,7 +245,7 @@ namespace X360Lib.FileSystems.STFS
         private HashEntry GetHashEntry(int blockNum, int level)
         {
             EnsureHashTable(blockNum, level);
-            return hashTables[level].HashEntries[blockNum % 0xAA];
+            return hashTables[level].HashEntries[blockNum % blocksPerLevel[0]];
         }
 
         #endregion
@@ -389,7 +389,6 @@ namespace X360Lib.FileSystems.STFS
                     break;
             if (Index == DirectoryEntries.Count)
             {
-                Index = DirectoryEntries.Count;
                 for (int i = 0; i < 64; i++)
                     DirectoryEntries.Add(new STFSDirectoryEntry());
             }
@@ -646,7 +645,7 @@ namespace X360Lib.FileSystems.STFS
                 for (; First < MetaData.VolumeDescriptor.TotalUnusedBlocks; First++)
                 {
                     HashEntry entry = GetHashEntry(First, 0);
-                    if (entry.HashFlags == HashFlags.AllocatedFree || (byte)entry.HashFlags == 0)
+                    if (entry.HashFlags == HashFlags.AllocatedFree || entry.HashFlags == HashFlags.Unallocated)
                     {
                         MetaData.VolumeDescriptor.TotalUnusedBlocks -= 1;
                         MetaData.VolumeDescriptor.TotalBlockAllocated += 1;
@@ -724,8 +723,7 @@ namespace X360Lib.FileSystems.STFS
             {
                 if (CurrentLevel == Level)
                 {
-                    int targetBlock = blockNum;
-                    hashTables[CurrentLevel].HashEntries[targetBlock % blocksPerLevel[0]] = UpdateValue;
+                    hashTables[CurrentLevel].HashEntries[blockNum % blocksPerLevel[0]] = UpdateValue;
                 }
                 else
                 {
@@ -750,7 +748,6 @@ namespace X360Lib.FileSystems.STFS
 
             while (i < blocksPerLevel[2])
             {
-                GetDataBlock(i);
                 HashEntry entry = GetHashEntry(i);
 
                 if (entry.Empty)
@@ -850,8 +847,7 @@ namespace X360Lib.FileSystems.STFS
 
         private void WriteDirectoryEntries()
         {
-            int DirectoryBlockCount = (short)(DirectoryEntries.Count / 64);
-            MetaData.VolumeDescriptor.DirectoryBlockCount = (short)DirectoryBlockCount;
+            MetaData.VolumeDescriptor.DirectoryBlockCount = (short)(DirectoryEntries.Count / 64);
 
             if (MetaData.VolumeDescriptor.DirectoryBlock == 0xFFFFFF)
                 MetaData.VolumeDescriptor.DirectoryBlock = AllocateBlock();

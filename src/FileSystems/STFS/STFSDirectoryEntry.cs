@@ -145,7 +145,7 @@ namespace X360Lib.FileSystems.STFS
             System.IO.MemoryStream stream = new System.IO.MemoryStream();
             EndianWriter writer = new EndianWriter(stream, EndianStyle.BigEndian);
             writer.Write(fileNameBytes);
-            ((System.IO.BinaryWriter)writer).Write(Flags);
+            writer.Write(Flags);
             writer.WriteInt24(CurrentBlocksAllocated, EndianStyle.LittleEndian);
             writer.WriteInt24(TotalBlocksAllocated, EndianStyle.LittleEndian);
             writer.WriteInt24(BlockNumber, EndianStyle.LittleEndian);
