@@ -788,19 +788,19 @@ namespace X360Lib.FileSystems.STFS
             if (blockNum == 0xFFFFFF)
                 return;
 
-            int Level0Block = GetHashTableBlock(blockNum, level);
+            int TableBlock = GetHashTableBlock(blockNum, level);
 
             int sourceLevelOffset = level;
             if (blockNum >= blocksPerLevel[level + 1])
                 sourceLevelOffset = level + 1;
 
             HashEntry entry = hashTables[level + 1].HashEntries[blockNum / blocksPerLevel[sourceLevelOffset]];
-            Level0Block += entry.Level0Index;
+            TableBlock += entry.Level0Index;
 
-            if (currentTableBlocks[level] == Level0Block)
+            if (currentTableBlocks[level] == TableBlock)
                 return;
 
-            LoadHashTable(Level0Block, level);
+            LoadHashTable(TableBlock, level);
         }
 
         private void WriteHashTable(int level)
